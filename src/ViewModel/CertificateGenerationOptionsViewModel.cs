@@ -269,9 +269,12 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
             dlg.Filter = "signing certificates (*.pfx)|*.pfx";
 
             bool? result = dlg.ShowDialog();
-            // Only a confirmed choice changes the override's path.
-            if (result == true) _certConfigOverride.RootCA.CustomRootCaFilePath = dlg.FileName;
-            UserCertificatePfxPath = dlg.FileName;
+            // Only a confirmed choice changes the override's path and the shown path.
+            if (result == true)
+            {
+                _certConfigOverride.RootCA.CustomRootCaFilePath = dlg.FileName;
+                UserCertificatePfxPath = dlg.FileName;
+            }
         }
 
         public List<SubjectAlternativeName> ParseSan(string input)
