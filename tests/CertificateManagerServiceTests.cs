@@ -58,7 +58,10 @@ namespace Ixdalin.CertificateTool.Tests
                 certConfigOverride.RootCA.CustomRootCaFilePath = folder.WriteCustomRootCaPfx("secret");
                 certConfigOverride.RootCA.CustomRootCaPassword = new NetworkCredential("", "secret").SecurePassword;
 
-                await folder.CreateService().ApplyConfigurationAsync(certConfigOverride);
+                CertificateManagerService service = folder.CreateService();
+                await service.ApplyConfigurationAsync(certConfigOverride);
+                // A second Generate in the same session still uses the chosen root CA.
+                await service.ApplyConfigurationAsync(certConfigOverride);
 
                 Assert.Single(folder.Find(folder.CustomRootSubject, StoreName.Root));
                 Assert.Empty(folder.Find(folder.RootSubject, StoreName.Root));

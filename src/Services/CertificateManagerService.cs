@@ -53,8 +53,7 @@ namespace Ixdalin.CertificateTool.Wpf.Services
                     _certificateManager.ApplyConfiguration(certConfigOverride);
                 }
 
-                // Saved only after every file succeeded. This clears fields on the caller's own
-                // object.
+                // Saved only after every file succeeded.
                 WriteUserConfigurationFile(certConfigOverride);
             }
             catch (System.Exception exc)
@@ -91,18 +90,19 @@ namespace Ixdalin.CertificateTool.Wpf.Services
         /// <param name="certConfigOverride"></param>
         public void WriteUserConfigurationFile(CertificateConfigurationOverride certConfigOverride)
         {
-            // The caller's object is modified. After a save, the view model's override has no
-            // custom path, so a later Generate in the same session skips the import unless a file
-            // is chosen again.
-            certConfigOverride.RootCA.CustomRootCaFilePath = null;
-            certConfigOverride.RootCA.CustomRootCaPassword = null;
-            certConfigOverride.RootCA.GenerateNewRootCa = null;
+            // A copy without the custom path, password and GenerateNewRootCa is saved. The caller's
+            // override keeps them, so a later Generate in the same session imports the file again.
+            var userConfig = new CertificateConfigurationOverride()
+            {
+                RootCA = new RootCaOverride() { SubjectAlternativeNames = certConfigOverride.RootCA.SubjectAlternativeNames },
+                AdditionalCertificate = certConfigOverride.AdditionalCertificate
+            };
             var path = Directory.GetCurrentDirectory() + RelativeUserConfigurationFileLocation;
 
             FileInfo file = new FileInfo(path);
             // Creates UserConfig when absent; does nothing when it already exists.
             file.Directory.Create();
-            string userConfigJson = Newtonsoft.Json.Linq.JToken.FromObject(certConfigOverride).ToString();
+            string userConfigJson = Newtonsoft.Json.Linq.JToken.FromObject(userConfig).ToString();
             File.WriteAllText(path, userConfigJson);
         }
     }
