@@ -197,12 +197,26 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
             // cancelled and awaited afterwards so 100 shows before the bar hides.
             var progressSimulation = ProgressSimulation(ct.Token);
 
-            await _certificateManagerService.ApplyConfigurationAsync(_certConfigOverride);
-            ct.Cancel();
-            await progressSimulation;
+            try
+            {
+                await _certificateManagerService.ApplyConfigurationAsync(_certConfigOverride);
+            }
+            catch (Exception e)
+            {
+                // Caught here, as an exception leaving this async void would end the app.
+                MessageBox.Show("Could not generate certificates.\n\nError:\n" + e.Message,
+                    "Could not generate certificates", MessageBoxButton.OK);
+                return;
+            }
+            finally
+            {
+                // Runs on failure too, so the bar stops and Generate is enabled again.
+                ct.Cancel();
+                await progressSimulation;
 
-            Progress = 0;
-            IsGenerating = false;
+                Progress = 0;
+                IsGenerating = false;
+            }
 
             _logger.LogDebug("Finished success");
 
