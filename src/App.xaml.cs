@@ -89,7 +89,9 @@ namespace Ixdalin.CertificateTool.Wpf
             // add views
             services.AddSingleton<MainWindow>();
 
-            // Create the logger
+            // Create the logger. The logger of an earlier call is closed first, so it releases the
+            // log file.
+            Log.CloseAndFlush();
             Log.Logger = ConfigureLogging().CreateLogger();
             // ConfigureServices runs from the constructor and again in OnStartup, so this handler
             // is attached once per call. It flushes whichever Log.Logger is current at exit, and
