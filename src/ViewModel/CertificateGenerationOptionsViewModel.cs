@@ -114,7 +114,6 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
             // Must run before any property setter that touches _certConfigOverride. It loads that
             // object first.
             SetUpUiValues();
-            var location = System.IO.Directory.GetCurrentDirectory();
             // ObservesProperty re-queries CanExecute whenever IsGenerating changes, so the button
             // is disabled during a run.
             GenerateCommand = new DelegateCommand<PasswordBox>(OnGenerateExecute, OnGenerateCanExecute)
@@ -324,16 +323,16 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
                         // Parsed only to validate. A malformed or relative URI throws, and
                         // TryParseSubjectAlternativeNames shows the message. The trimmed text is
                         // stored as typed.
-                        var t1 = new Uri(m.Groups[2].Value.Trim());
+                        _ = new Uri(m.Groups[2].Value.Trim());
                         sans.Add(new SubjectAlternativeName() { Type = "uri", Value = m.Groups[2].Value.Trim() });
                         break;
                     case "url":
-                        var t2 = new Uri(m.Groups[2].Value.Trim());
+                        _ = new Uri(m.Groups[2].Value.Trim());
                         sans.Add(new SubjectAlternativeName() { Type = "url", Value = m.Groups[2].Value.Trim() });
                         break;
                     case "ip":
                         // Validation only; malformed addresses throw FormatException.
-                        var t3 = IPAddress.Parse(m.Groups[2].Value.Trim());
+                        _ = IPAddress.Parse(m.Groups[2].Value.Trim());
                         sans.Add(new SubjectAlternativeName() { Type = "ip", Value = m.Groups[2].Value.Trim() });
                         break;
                     default:
@@ -410,7 +409,7 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
             {
                 // Loaded only to test the path and password. Any exception, such as a missing file
                 // or wrong password, returns false.
-                X509Certificate2 cert = new X509Certificate2(path, password);
+                _ = new X509Certificate2(path, password);
             }
             catch
             {
