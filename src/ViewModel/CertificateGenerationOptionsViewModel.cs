@@ -297,13 +297,13 @@ namespace Ixdalin.CertificateTool.Wpf.ViewModel
             // below counts lines with dns, ip, uri or url before "=", matched case-insensitively.
             // Example: "dns = a\nfoo = b" gives 2 against 1 and throws. "DNS Name = example"
             // matches because ".*" absorbs " Name ".
-            var matchesIp = Regex.Matches(input, @"(.*)=(.*)", RegexOptions.IgnoreCase);
+            var allMatches = Regex.Matches(input, @"(.*)=(.*)", RegexOptions.IgnoreCase);
             var uniqueTags = @"dns|ip|uri|url";
             var pattern = "("+uniqueTags+").*=(.*)";
             var matches = Regex.Matches(input, pattern, RegexOptions.IgnoreCase);
             // When no line carries a tag, the input is treated as bare host names.
             if(matches.Count == 0)return ParseHostName(input);
-            if (matchesIp.Count != matches.Count)
+            if (allMatches.Count != matches.Count)
             {
                 string correctlyParsed = "";
                 foreach(Match m in matches) correctlyParsed += m.Groups[0].Value +"\n";
